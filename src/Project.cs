@@ -106,7 +106,7 @@ namespace DBSearch
             }
             else if (aColumn.ExtendedProperties["ValueType"].Equals("Attr")) {
                 if (aColumn.ExtendedProperties.ContainsKey("Entity")) {
-
+                    return DataManager.DataModel.Entities[aColumn.ExtendedProperties["Entity"].ToString()].Attributes[aColumn.ExtendedProperties["Criterion"].ToString()];
                 }
             }
             return null;
@@ -128,6 +128,8 @@ namespace DBSearch
             CustomCondition rez = CustomCondition.Find(conditions, aCriteria, aPathToObject);
             if (rez == null) {
                 rez = CustomCondition.NewCondition(this, aCriteria, aPathToObject);
+                if (rez == null)
+                    return null;
                 conditions.Add(rez);
                 changed = true;
             }

@@ -5,7 +5,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
-using DBSearch;
 using Kernel.Data;
 using Kernel.Description;
 using Xunit;
@@ -205,8 +204,9 @@ namespace DBSearch.Tests
             project.AddColumn(staff, "From.Owner");
             project.AddColumn(from, string.Empty);
             project.AddColumn(pipe.Attributes["Int32"], string.Empty);
-            ((NumericAttributeCondition<double>)project.AddCriterion(length, string.Empty)).Value = 30;
-            ((NumericAttributeCondition<double>)project.Conditions[0]).Comparison = ComparisonType.Greater;
+            NumericAttributeCondition<double> longer = (NumericAttributeCondition<double>)project.AddCriterion(length, string.Empty);
+            longer.Comparison = ComparisonType.Greater;
+            longer.Value = 30;
             ((TextAttributeCondition)project.AddCriterion(city, "From")).FindWhat = "e";
             List<string> progress = new List<string>();
 

@@ -34,14 +34,14 @@ namespace DBSearch
         private DataColumn AddColumn(string aCriterion, string aPathToObject, string aCaption, string aValueType, Type aDataType) {
             // The column name is the criterion, prefixed by the path and a dot when a path is
             // given, so the same criterion reached by different paths gets separate columns.
-            string str = (aPathToObject == string.Empty) ? aCriterion : aPathToObject + "." + aCriterion;
+            string columnName = (aPathToObject == string.Empty) ? aCriterion : aPathToObject + "." + aCriterion;
             // An existing column with that name is returned unchanged, so adding it twice leaves
             // the table and the changed flag as they are.
-            if (results.Columns.Contains(str))
-                return results.Columns[str];
+            if (results.Columns.Contains(columnName))
+                return results.Columns[columnName];
             DataColumn col = new DataColumn();
             changed = true;
-            col.ColumnName = str;
+            col.ColumnName = columnName;
             col.ExtendedProperties.Add("Criterion", aCriterion);
             col.ExtendedProperties.Add("PathToObject", aPathToObject);
             col.ExtendedProperties.Add("ValueType", aValueType);
@@ -100,13 +100,13 @@ namespace DBSearch
         }
 
         public CustomDescription GetCriterion(string aColumnName) {
-            DataColumn aColumn = results.Columns[aColumnName];
-            if (aColumn.ExtendedProperties["ValueType"].Equals("RS")) {
-                return DataManager.DataModel.RelationShips[aColumn.ExtendedProperties["Criterion"].ToString()];
+            DataColumn column = results.Columns[aColumnName];
+            if (column.ExtendedProperties["ValueType"].Equals("RS")) {
+                return DataManager.DataModel.RelationShips[column.ExtendedProperties["Criterion"].ToString()];
             }
-            else if (aColumn.ExtendedProperties["ValueType"].Equals("Attr")) {
-                if (aColumn.ExtendedProperties.ContainsKey("Entity")) {
-                    return DataManager.DataModel.Entities[aColumn.ExtendedProperties["Entity"].ToString()].Attributes[aColumn.ExtendedProperties["Criterion"].ToString()];
+            else if (column.ExtendedProperties["ValueType"].Equals("Attr")) {
+                if (column.ExtendedProperties.ContainsKey("Entity")) {
+                    return DataManager.DataModel.Entities[column.ExtendedProperties["Entity"].ToString()].Attributes[column.ExtendedProperties["Criterion"].ToString()];
                 }
             }
             return null;

@@ -193,7 +193,7 @@ namespace DBSearch
             set
             {
                 // A null unit system is stored as ID -1.
-                unitSystem = (value != null) ? (value as Kernel.Data.DMObject).ID : -1;
+                unitSystem = (value != null) ? value.ID : -1;
             }
         }
 
